@@ -1,0 +1,231 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Input;
+using Avalonia.Media.Imaging;
+using MsBox.Avalonia;
+using MsBox.Avalonia.Enums;
+using System;
+using System.Net.Http;
+using System.Linq;
+using System.Security.Cryptography;
+using Avalonia.Threading;
+using Newtonsoft.Json.Linq;
+using Avalonia.Markup.Xaml;
+using desktop.Network;
+using desktop.Services;
+using desktop.Configuration;
+using desktop.UI;
+using System.Runtime.CompilerServices;
+
+namespace desktop
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// Returns defaultValue whenever the value is null, missing, JSON null, not an integer,
+        /// zero or negative, or reading it throws. For example "45" gives 45, while "0" or "abc"
+        /// gives the default.
+        /// </summary>
+        private static int SafeGetInt(dynamic obj, string propertyName, int defaultValue)
+        {
+            if (obj == null) return defaultValue;
+            try
+            {
+                object val = null;
+                // JObject properties are read by key. Any other object is read through a public
+                // property of the same name via reflection.
+                if (obj is Newtonsoft.Json.Linq.JObject jObj)
+                {
+                    var token = jObj[propertyName];
+                    if (token != null && token.Type != Newtonsoft.Json.Linq.JTokenType.Null)
+                    {
+                        val = token.ToString();
+                    }
+                }
+                else
+                {
+                    var prop = obj.GetType().GetProperty(propertyName);
+                    if (prop != null)
+                    {
+                        val = prop.GetValue(obj, null);
+                    }
+                }
+
+                if (val == null) return defaultValue;
+                if (int.TryParse(val.ToString(), out int parsed) && parsed > 0)
+                    return parsed;
+                return defaultValue;
+            }
+            catch
+            {
+                return defaultValue;
+            }
+        }
+
+        private void CheckWellness()
+        {
+            try
+            {
+                // 1. Validation: Only when CLOCKED IN
+                if (!_isTracking || _user == null) return;
+
+                // 2. Check Configs (LOCALLY from AppConfig, then the user's own setting)
+                if (!desktop.Configuration.AppConfig.Instance.EnableWellnessAlerts) return;
+                if (!SafeGetBool(_user, "wellness_reminders_enabled", true)) return;
+                // A non-positive configured interval falls back to 60 minutes. The user's own
+                // setting can still override it below.
+                int wellnessInterval = desktop.Configuration.AppConfig.Instance.DefaultWellnessIntervalMinutes > 0 ? desktop.Configuration.AppConfig.Instance.DefaultWellnessIntervalMinutes : 60;
+                int hydrationInterval = desktop.Configuration.AppConfig.Instance.DefaultHydrationIntervalMinutes > 0 ? desktop.Configuration.AppConfig.Instance.DefaultHydrationIntervalMinutes : 60;
+                // 3. Interval checks (popup notification)
+                int wellnessInt = SafeGetInt(_user, "wellness_interval_minutes", wellnessInterval);
+                double minsSinceWellness = (DateTime.Now - _lastWellnessPrompt).TotalMinutes;
+                if (minsSinceWellness >= wellnessInt)
+                {
+                    // The timestamp is reset here, before the UI work is posted, so the next check
+                    // counts from now even if the notification fails.
+                    _lastWellnessPrompt = DateTime.Now;
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        try
+                        {
+                            if (lblBreakReminder != null)
+                            {
+                                lblBreakReminder.Text = $"⏰ Time for a break!";
+                                lblBreakReminder.Foreground = Avalonia.Media.Brushes.OrangeRed;
+                            }
+
+                            var notifyWindow = new NotificationWindow();
+                            notifyWindow.ShowMessage("🧘 Wellness Break: Time to stand up and stretch for 2 minutes!");
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine($"Wellness notification error: {ex.Message}");
+                        }
+                    });
+                }
+
+                int hydrationInt = SafeGetInt(_user, "hydration_interval_minutes", hydrationInterval);
+                double minsSinceHydration = (DateTime.Now - _lastHydrationPrompt).TotalMinutes;
+                if (minsSinceHydration >= hydrationInt)
+                {
+                    _lastHydrationPrompt = DateTime.Now;
+                    // If both reminders are due in the same check, this post runs after the
+                    // wellness one, so the label ends up showing the water message. Both
+                    // notification windows still open.
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        try
+                        {
+                            if (lblBreakReminder != null)
+                            {
+                                lblBreakReminder.Text = $"🥤 Drink Water!";
+                                lblBreakReminder.Foreground = Avalonia.Media.Brushes.DeepSkyBlue;
+                            }
+
+                            var notifyWindow = new NotificationWindow();
+                            notifyWindow.ShowMessage("💧 Hydration Alert: Time to drink a glass of water!");
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine($"Hydration notification error: {ex.Message}");
+                        }
+                    });
+                }
+
+                // The countdown is shown only when neither reminder fired in this check, so it
+                // never overwrites an alert label that was just set.
+                if (minsSinceWellness < wellnessInt && minsSinceHydration < hydrationInt)
+                {
+                    // Elapsed minutes are truncated. With a 60-minute interval and 59.7 minutes
+                    // elapsed, this shows 1m.
+                    int wellnessRem = Math.Max(0, wellnessInt - (int)minsSinceWellness);
+                    int hydrationRem = Math.Max(0, hydrationInt - (int)minsSinceHydration);
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        if (lblBreakReminder != null)
+                        {
+                            // The nearer reminder is shown. On a tie, the break wins.
+                            if (wellnessRem <= hydrationRem)
+                            {
+                                lblBreakReminder.Text = $"Next break: {wellnessRem}m";
+                            }
+                            else
+                            {
+                                lblBreakReminder.Text = $"Next water: {hydrationRem}m";
+                            }
+                            lblBreakReminder.Foreground = Avalonia.Media.Brushes.SlateGray;
+                        }
+                    });
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"[WELLNESS ERROR] Exception in CheckWellness: {ex.Message}");
+            }
+        }
+
+
+
+        private void SetupTrayIcon()
+        {
+            _trayIcon = new Avalonia.Controls.TrayIcon
+            {
+                ToolTipText = "ETS - Employee Time Tracker",
+                IsVisible = true
+            };
+
+            // If the icon fails to load, the tray icon and its menu are still created, just
+            // without an image.
+            try {
+                using (var stream = Avalonia.Platform.AssetLoader.Open(new Uri("avares://VelsaBex/Assets/brand_fixed.png")))
+                {
+                    _trayIcon.Icon = new Avalonia.Controls.WindowIcon(stream);
+                }
+            } catch (Exception ex) { Console.WriteLine("Failed to load tray icon: " + ex.Message); }
+
+
+
+            var trayMenu = new Avalonia.Controls.NativeMenu();
+            var showItem = new Avalonia.Controls.NativeMenuItem { Header = "Show Window" };
+            showItem.Click += (s, e) => ShowMainWindow();
+            
+            // Starts disabled, so a break cannot be toggled from the tray until something else
+            // enables this item.
+            _trayBreakMenuItem = new Avalonia.Controls.NativeMenuItem { Header = "Take Break", IsEnabled = false };
+            _trayBreakMenuItem.Click += async (s, e) => await ToggleBreakAsync();
+            
+            var updateItem = new Avalonia.Controls.NativeMenuItem { Header = "Check for Updates" };
+            updateItem.Click += async (s, e) => {
+                // Brings the window forward first so the update check's result is visible.
+                ShowMainWindow(); // ensure user sees what's happening
+                await CheckForUpdatesAsync(true);
+            };
+
+            var exitItem = new Avalonia.Controls.NativeMenuItem { Header = "Exit" };
+            exitItem.Click += (s, e) => 
+            {
+                _isClosingFromEndDay = true;
+                ExitApplicationCleanly();
+            };
+
+            trayMenu.Items.Add(showItem);
+            trayMenu.Items.Add(_trayBreakMenuItem);
+            trayMenu.Items.Add(updateItem);
+            trayMenu.Items.Add(exitItem);
+
+            _trayIcon.Menu = trayMenu;
+            _trayIcon.Clicked += (s, e) => ShowMainWindow();
+        }
+
+        /// <summary>
+        /// Clicking the version label runs the same update check as the tray item.
+        /// </summary>
+        private async void LblVersion_PointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            await CheckForUpdatesAsync(true);
+        }
+
+    }
+
+
+}
