@@ -5,7 +5,7 @@ using Avalonia.Markup.Xaml;
 
 namespace desktop
 {
-    public class ConfirmDialogWindow : Window
+    public partial class ConfirmDialogWindow : Window
     {
         public ConfirmDialogWindow()
         {

@@ -8,7 +8,7 @@ using Path = Avalonia.Controls.Shapes.Path;
 namespace desktop;
 public partial class MainWindow : Window
 {
-    private const string ClockIconData =
+    private const string OutlinedClockIconData =
         "M11.99 2C6.47 2 2 6.48 2 12s4.47 10 9.99 10C17.52 22 22 17.52 22 12S17.52 2 11.99 2zM12 20c-4.42 0-8-3.58-8-8s3.58-8 8-8 8 3.58 8 8-3.58 8-8 8zm.5-13H11v6l5.25 3.15.75-1.23-4.5-2.67z";
 
     private const string FlagIconData = "M14.4 6L14 4H5v17h2v-7h5.6l.4 2h7V6h-5.6z";
@@ -20,7 +20,7 @@ public partial class MainWindow : Window
             borderBrush: "#FFF1F5F9",
             iconBackground: "#FFEFF6FF",
             iconFill: "#FF3B82F6",
-            iconData: ClockIconData,
+            iconData: OutlinedClockIconData,
             title: "REQUEST LEAVE",
             titleForeground: "#FF1E3A8A",
             hint: "Need leave?",

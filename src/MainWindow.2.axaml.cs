@@ -242,10 +242,6 @@ namespace desktop
             try
             {
                 _pingTimer?.Stop();
-                _screenshotTimer?.Stop();
-                _distractionShieldTimer?.Stop();
-                _liveStreamCheckTimer?.Stop();
-                _liveStreamService?.StopStreaming();
                 _tracker?.Stop();
                 HideFloatingWidget();
 
@@ -285,7 +281,7 @@ namespace desktop
                 // This named event is shared across processes. Another launch sets it to bring
                 // this window forward, and the name must match on both sides. AutoReset means each
                 // Set releases one wait.
-                _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "WorkIntelTrackerShowSignal");
+                _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "VelsaBexTrackerShowSignal");
                 _signalThread = new Thread(() =>
                 {
                     // The thread is a background thread, so it does not keep the process alive.

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Microsoft.Data.Sqlite;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -18,7 +17,6 @@ using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 using MsBox.Avalonia.Models;
 using System.Linq.Expressions;
-using FluentFTP;
 using Microsoft.Win32;
 
 namespace desktop
@@ -47,6 +45,13 @@ namespace desktop
                 {
                     foreach (var message in messages)
                     {
+                        // Each announcement is shown once per sign-in, even while its window is
+                        // still open and a ping fetches it again.
+                        lock (_displayedMessageIds)
+                        {
+                            if (!_displayedMessageIds.Add(message.id)) continue;
+                        }
+
                         // A failure with one message is logged and the loop goes on to the next.
                         try
                         {

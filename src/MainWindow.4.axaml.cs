@@ -21,16 +21,16 @@ namespace desktop
                 // A null scope skips registration, so a lookup of "PART_Border" by name then finds
                 // nothing.
                 nameScope?.Register("PART_Border", border);
-                border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty).ProvideValue(), null);
-                border.Bind(Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty).ProvideValue(), null);
+                border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty).ProvideValue());
+                border.Bind(Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty).ProvideValue());
 
                 var presenter = new ContentPresenter();
                 presenter.BeginInit();
                 border.Child = presenter;
-                presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty).ProvideValue(), null);
+                presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty).ProvideValue());
                 // The control's Padding becomes the presenter's margin, leaving space around the
                 // centred content.
-                presenter.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty).ProvideValue(), null);
+                presenter.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty).ProvideValue());
                 // Template priority ranks below local values, so a value set directly on the
                 // presenter replaces this one.
                 presenter.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
@@ -45,7 +45,7 @@ namespace desktop
                 var textBlock = new TextBlock();
                 textBlock.BeginInit();
                 // Binds to a member named exactly "name" on the row's data context.
-                textBlock.Bind(TextBlock.TextProperty, new Binding("name"), null);
+                textBlock.Bind(TextBlock.TextProperty, new Binding("name"));
                 textBlock.FontSize = 13;
                 textBlock.FontWeight = FontWeight.SemiBold;
                 textBlock.EndInit();
@@ -69,14 +69,14 @@ namespace desktop
                 dot.CornerRadius = new CornerRadius(4);
                 // Needs a "PriorityColor" member on the row's data context. Without it the dot has
                 // no fill.
-                dot.Bind(Border.BackgroundProperty, new Binding("PriorityColor"), null);
+                dot.Bind(Border.BackgroundProperty, new Binding("PriorityColor"));
                 dot.VerticalAlignment = VerticalAlignment.Center;
                 dot.EndInit();
 
                 var textBlock = new TextBlock();
                 textBlock.BeginInit();
                 panel.Children.Add(textBlock);
-                textBlock.Bind(TextBlock.TextProperty, new Binding("name"), null);
+                textBlock.Bind(TextBlock.TextProperty, new Binding("name"));
                 textBlock.FontSize = 13;
                 textBlock.FontWeight = FontWeight.SemiBold;
                 textBlock.VerticalAlignment = VerticalAlignment.Center;
@@ -120,8 +120,8 @@ namespace desktop
                 var presenter = new ContentPresenter();
                 presenter.BeginInit();
                 border.Child = presenter;
-                presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty).ProvideValue(), null);
-                presenter.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty).ProvideValue(), null);
+                presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty).ProvideValue());
+                presenter.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty).ProvideValue());
                 presenter.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
                 presenter.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
                 // Text inside the content takes this white unless it sets its own foreground.

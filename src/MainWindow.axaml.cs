@@ -11,16 +11,165 @@ using System.Security.Cryptography;
 using Avalonia.Threading;
 using Newtonsoft.Json.Linq;
 using Avalonia.Markup.Xaml;
-using desktop.Network;
 using desktop.Services;
 using desktop.Configuration;
-using desktop.UI;
 using System.Runtime.CompilerServices;
+using Avalonia.LogicalTree;
 
 namespace desktop
 {
     public partial class MainWindow : Window
     {
+        public static MainWindow Instance { get; private set; }
+        public bool IsExiting => _isExiting;
+
+        private ApiClient _api;
+        private dynamic _user;
+        private readonly ActivityTracker _tracker;
+        private readonly DispatcherTimer _pingTimer;
+        private Avalonia.Controls.TrayIcon _trayIcon;
+        private Avalonia.Controls.NativeMenuItem _trayBreakMenuItem;
+        private FloatingWidgetWindow _floatingWidget;
+        private System.Threading.EventWaitHandle _showEvent;
+        private System.Threading.Thread _signalThread;
+        private readonly System.Collections.Generic.HashSet<int> _displayedMessageIds = new();
+
+        private volatile bool _isExiting;
+        private bool _isTracking;
+        private bool _isOnBreak;
+        private bool _isClosingFromEndDay;
+        private bool _isOfflineAlertShown;
+        private bool _hasShown7HourMilestoneToday;
+        private int _breakSeconds;
+        private int _unreadNotificationsCount;
+
+        private int _todayActiveSeconds;
+        private int _todayIdleSeconds;
+        private int _weeklyActiveSeconds;
+        private int _weeklyGoalMinutes = 2400;
+        private int[] _dailyActiveHistory = new int[7];
+        private DateTime _lastWellnessPrompt = DateTime.Now;
+        private DateTime _lastHydrationPrompt = DateTime.Now;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            Instance = this;
+            _api = new ApiClient(AppConfig.Instance.ApiBaseUrl);
+
+            _tracker = new ActivityTracker((active, idle) => Dispatcher.UIThread.Post(() => OnTrackerTick(active, idle)));
+            _pingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+            _pingTimer.Tick += async (s, e) => await PingAsync();
+
+            cmbProject.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<desktop.Models.ProjectDto>((_, _) => XamlTemplates.BuildNameTemplate());
+            cmbTask.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<desktop.Models.TaskDto>((_, _) => XamlTemplates.BuildPriorityNameTemplate());
+            foreach (var button in this.GetLogicalDescendants().OfType<Button>().Where(b => b != btnToggle))
+                button.Template = new Avalonia.Controls.Templates.FuncControlTemplate((_, scope) => XamlTemplates.BuildBorderButtonTemplate(scope));
+            btnToggle.Template = new Avalonia.Controls.Templates.FuncControlTemplate((_, _) => XamlTemplates.BuildSuccessButtonTemplate());
+
+            SetupTrayIcon();
+            StartSingleInstanceSignalListener();
+            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += OnNetworkChanged;
+            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
+
+            pnlCards.Children.Add(ShortcutCard(BuildManualHoursCard(), () => new TimeClaimRequestWindow(_api).ShowDialog(this)));
+            pnlCards.Children.Add(ShortcutCard(BuildWorkHistoryCard(), () => new HistoryWindow(_api).ShowDialog(this)));
+            pnlCards.Children.Add(ShortcutCard(BuildRequestLeaveCard(), () => new LeaveRequestWindow(_api).ShowDialog(this)));
+            pnlCards.Children.Add(ShortcutCard(BuildFinishDayCard(), FinishDayAsync));
+
+            lblVersion.Text = $"v{AppConfig.Instance.AppVersion}";
+
+            Opened += async (s, e) => await CheckForUpdatesAsync();
+            var savedEmail = Properties.Settings.Default.SavedEmail;
+            var savedPassword = Properties.Settings.Default.SavedPassword;
+            if (!string.IsNullOrEmpty(savedEmail) && !string.IsNullOrEmpty(savedPassword))
+            {
+                txtEmail.Text = savedEmail;
+                Opened += async (s, e) => await PerformLogin(savedEmail, savedPassword);
+            }
+        }
+
+        /// <summary>Makes a dashboard card clickable: a click opens what the card leads to.</summary>
+        private static Control ShortcutCard(Control card, Func<System.Threading.Tasks.Task> open)
+        {
+            card.Margin = new Avalonia.Thickness(4);
+            card.Cursor = new Cursor(StandardCursorType.Hand);
+            card.PointerPressed += async (s, e) => await open();
+            return card;
+        }
+
+        private async System.Threading.Tasks.Task PerformLogin(string email, string password)
+        {
+            btnLogin.IsEnabled = false;
+            lblError.Text = "";
+            try
+            {
+                var result = await _api.PostAsync<JObject>("desktop/login", new { email, password });
+                _api.SetToken((string)result["token"]);
+                _user = (JObject)result["user"];
+
+                Properties.Settings.Default.SavedEmail = email;
+                Properties.Settings.Default.SavedPassword = password;
+                Properties.Settings.Default.Save();
+
+                LoginPanel.IsVisible = false; TrackingPanel.IsVisible = true; btnLogout.IsVisible = true; btnNotifications.IsVisible = true; lblUserPanel.IsVisible = true;
+                string name = (string)_user.name;
+                lblUser.Text = name;
+
+                await LoadProfilePictureAsync((string)_user.profile_picture);
+                await LoadProjectsAsync();
+
+                var dashboard = await TryFetchAsync<JObject>("desktop/dashboard", email);
+                _todayActiveSeconds = SafeGetInt(dashboard, "today_active_seconds", 0);
+                _todayIdleSeconds = SafeGetInt(dashboard, "today_idle_seconds", 0);
+                _weeklyActiveSeconds = SafeGetInt(dashboard, "week_active_seconds", 0);
+                _dailyActiveHistory = dashboard?["week_daily_active_seconds"]?.ToObject<int[]>() is { Length: 7 } days ? days : new int[7];
+                _weeklyGoalMinutes = SafeGetInt(dashboard, "weekly_goal_minutes", 2400);
+                pbWeeklyProgress.Maximum = _weeklyGoalMinutes / 60.0;
+                RefreshPerformanceUI();
+
+                var notifications = await TryFetchAsync<System.Collections.Generic.List<desktop.Models.NotificationDto>>("desktop/notifications", email);
+                UpdateNotificationBadge(notifications?.Count(n => !n.is_read) ?? 0);
+
+                var greeting = DateTime.Now.Hour < 12 ? "Good morning" : DateTime.Now.Hour < 18 ? "Good afternoon" : "Good evening";
+                new GreetingNotificationWindow(greeting.ToUpper(), $"{greeting}, {name}!",
+                    MotivationalQuotes[Random.Shared.Next(MotivationalQuotes.Length)], "greeting").ShowToast(6);
+
+                await FetchAndDisplaySystemMessagesAsync(email);
+            }
+            catch (Exception ex)
+            {
+                lblError.Text = ex.Message;
+                btnLogin.IsEnabled = true;
+            }
+        }
+
+        /// <summary>
+        /// The twin of SafeGetInt: defaultValue whenever the value is null, missing, JSON null or
+        /// not a boolean, or reading it throws.
+        /// </summary>
+        private static bool SafeGetBool(dynamic obj, string propertyName, bool defaultValue)
+        {
+            try
+            {
+                object val = null;
+                if (obj is JObject jObj)
+                {
+                    var token = jObj[propertyName];
+                    if (token != null && token.Type != JTokenType.Null) val = token;
+                }
+                else if (obj != null)
+                {
+                    val = ((object)obj).GetType().GetProperty(propertyName)?.GetValue(obj, null);
+                }
+                return val != null && bool.TryParse(val.ToString(), out bool parsed) ? parsed : defaultValue;
+            }
+            catch
+            {
+                return defaultValue;
+            }
+        }
+
         /// <summary>
         /// Returns defaultValue whenever the value is null, missing, JSON null, not an integer,
         /// zero or negative, or reading it throws. For example "45" gives 45, while "0" or "abc"

@@ -45,7 +45,7 @@ namespace desktop
             Properties.Settings.Default.Save();
             // Stops the tracker and timers only if a session is running. Clearing _isTracking also
             // stops the network handlers below from pinging after logout.
-            if (_isTracking) { _tracker.Stop(); _pingTimer.Stop(); _screenshotTimer.Stop(); _isTracking = false; }
+            if (_isTracking) { _tracker.Stop(); _pingTimer.Stop(); _isTracking = false; }
             _api.SetToken(null);
             
             // Clear duplicate message tracking on logout
@@ -105,15 +105,13 @@ namespace desktop
 
         /// <summary>
         /// Order matters. IsUpdating is set first so it is already true when Close() runs at the
-        /// end. The timers and tracker are stopped before closing so no ping or screenshot starts
+        /// end. The timers and tracker are stopped before closing so no ping starts
         /// during shutdown.
         /// </summary>
         public void PrepareForUpdate()
         {
             IsUpdating = true;
             _pingTimer.Stop();
-            _screenshotTimer.Stop();
-            _distractionShieldTimer.Stop();
             _tracker.Stop();
             if (_trayIcon != null)
             {

@@ -49,7 +49,7 @@ namespace desktop
             {
                 Width = 11,
                 Height = 11,
-                Fill = Brush.Parse(accent),
+                Fill = Brush(accent),
                 Stretch = Stretch.Uniform,
                 Data = Geometry.Parse(iconData),
                 VerticalAlignment = VerticalAlignment.Center,
@@ -63,7 +63,7 @@ namespace desktop
                 Width = 24,
                 Height = 24,
                 CornerRadius = new CornerRadius(12),
-                Background = Brush.Parse(badgeBackground),
+                Background = Brush(badgeBackground),
                 HorizontalAlignment = HorizontalAlignment.Left,
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = icon
@@ -74,7 +74,7 @@ namespace desktop
                 Text = caption,
                 FontSize = 9,
                 FontWeight = FontWeight.Black,
-                Foreground = Brush.Parse(captionForeground),
+                Foreground = Brush(captionForeground),
                 LetterSpacing = 0.5
             };
 
@@ -83,7 +83,7 @@ namespace desktop
                 Text = linkText,
                 FontSize = 10,
                 FontWeight = FontWeight.Bold,
-                Foreground = Brush.Parse(accent)
+                Foreground = Brush(accent)
             };
 
             var content = new StackPanel
@@ -99,8 +99,8 @@ namespace desktop
             return new Border
             {
                 CornerRadius = new CornerRadius(18),
-                Background = Brush.Parse("#FFFFFFFF"),
-                BorderBrush = Brush.Parse("#FFF1F5F9"),
+                Background = Brush("#FFFFFFFF"),
+                BorderBrush = Brush("#FFF1F5F9"),
                 BorderThickness = new Thickness(1),
                 BoxShadow = BoxShadows.Parse("0 4 20 0 #0A000000"),
                 Padding = new Thickness(14, 10, 14, 10),

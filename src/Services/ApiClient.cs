@@ -100,8 +100,12 @@ public class ApiClient
         return JsonConvert.DeserializeObject<T>(await finalResponse.Content.ReadAsStringAsync());
     }
 
-    public async Task<T> GetAsync<T>(string url)
+    public async Task<T> GetAsync<T>(string url, string userEmail = null)
     {
+        // The signed-in user's email, when given, goes along as a query parameter.
+        if (!string.IsNullOrEmpty(userEmail))
+            url += (url.Contains('?') ? "&" : "?") + "email=" + Uri.EscapeDataString(userEmail);
+
         // Hasta 2 intentos, recreando el cliente tras un error de red (limpia caché DNS/TCP stale)
         for (var attempt = 1; attempt <= 2; attempt++)
         {
