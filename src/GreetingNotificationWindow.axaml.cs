@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
@@ -42,7 +43,8 @@ namespace desktop
         {
             try
             {
-                var primaryScreen = Screens?.Primary;
+                // A display that marks no screen primary falls back to its first one.
+                var primaryScreen = Screens?.Primary ?? Screens?.All.FirstOrDefault();
                 if (primaryScreen != null)
                 {
                     var bounds = primaryScreen.WorkingArea;

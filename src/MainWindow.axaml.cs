@@ -79,14 +79,20 @@ namespace desktop
 
             lblVersion.Text = $"v{AppConfig.Instance.AppVersion}";
 
-            Opened += async (s, e) => await CheckForUpdatesAsync();
             var savedEmail = Properties.Settings.Default.SavedEmail;
             var savedPassword = Properties.Settings.Default.SavedPassword;
-            if (!string.IsNullOrEmpty(savedEmail) && !string.IsNullOrEmpty(savedPassword))
+            var hasSavedSignIn = !string.IsNullOrEmpty(savedEmail) && !string.IsNullOrEmpty(savedPassword);
+            if (hasSavedSignIn) txtEmail.Text = savedEmail;
+
+            // Opened is raised again each time the hidden window is shown, so this runs once.
+            async void OnFirstOpened(object sender, EventArgs e)
             {
-                txtEmail.Text = savedEmail;
-                Opened += async (s, e) => await PerformLogin(savedEmail, savedPassword);
+                Opened -= OnFirstOpened;
+                var updateCheck = CheckForUpdatesAsync();
+                if (hasSavedSignIn) await PerformLogin(savedEmail, savedPassword);
+                await updateCheck;
             }
+            Opened += OnFirstOpened;
         }
 
         /// <summary>Makes a dashboard card clickable: a click opens what the card leads to.</summary>

@@ -75,13 +75,15 @@ public static class Backend
         process.BeginOutputReadLine();
         AppDomain.CurrentDomain.ProcessExit += (s, e) => process.Kill(true);
 
+        // Waits until this seed's release answers, so another server on the port is not mistaken for it.
         using var client = new HttpClient { BaseAddress = url };
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < 100 && !process.HasExited; i++)
         {
-            try { client.GetAsync("desktop/app/latest").Result.EnsureSuccessStatusCode(); return process; }
-            catch { Task.Delay(200).Wait(); }
+            try { if ((string?)JObject.Parse(client.GetStringAsync("desktop/app/latest").Result)["version"] == "10.0") return process; }
+            catch { }
+            Task.Delay(200).Wait();
         }
-        throw new InvalidOperationException("The backend stand-in did not start.");
+        throw new InvalidOperationException($"The backend stand-in did not start on {url.Authority}; is the port in use?");
     }
 }
 
