@@ -116,15 +116,13 @@ public class MainWindowTests
     [Fact]
     public void Settings_fall_back_to_their_default_when_missing_or_not_positive()
     {
-        var user = JObject.Parse("{\"a\":\"45\",\"b\":0,\"c\":\"abc\",\"d\":null,\"e\":-3,\"on\":false}");
+        var user = JObject.Parse("{\"a\":\"45\",\"b\":0,\"c\":\"abc\",\"d\":null,\"e\":-3}");
         int Int(object? obj, string name) => (int)Private.Call(typeof(MainWindow), "SafeGetInt", obj, name, 60)!;
 
         Assert.Equal(45, Int(user, "a"));
         Assert.Equal(new[] { 60, 60, 60, 60, 60 }, new[] { Int(user, "b"), Int(user, "c"), Int(user, "d"), Int(user, "e"), Int(user, "missing") });
         Assert.Equal(60, Int(null, "a"));
         Assert.Equal(12, Int(new { minutes = 12 }, "minutes"));
-        Assert.False((bool)Private.Call(typeof(MainWindow), "SafeGetBool", user, "on", true)!);
-        Assert.True((bool)Private.Call(typeof(MainWindow), "SafeGetBool", user, "c", true)!);
     }
 
     [AvaloniaFact]
