@@ -47,8 +47,11 @@ namespace desktop
             lblIdle.Text = $"Idle: {tsIdle:hh\\:mm\\:ss}";
 
             // Every tick that gets here adds exactly one to either the active or the idle total. A
-            // running meeting app counts as active even when active is 0.
-            if (_tracker.IsMeetingAppActive || active > 0) // Active or in meeting
+            // running meeting app counts as active even when the second was idle. The tracker hands
+            // on the session's running totals, so the second was idle when the idle total grew.
+            bool idleSecond = idle > _sessionIdleSeconds;
+            _sessionIdleSeconds = idle;
+            if (_tracker.IsMeetingAppActive || !idleSecond) // Active or in meeting
             {
                 _todayActiveSeconds++;
                 _weeklyActiveSeconds++;

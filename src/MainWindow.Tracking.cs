@@ -28,6 +28,7 @@ namespace desktop
 
             _isTracking = true;
             _lastWellnessPrompt = _lastHydrationPrompt = DateTime.Now;
+            _sessionIdleSeconds = 0;
             _tracker.Start();
             _pingTimer.Start();
             btnToggle.Content = "STOP WORK";

@@ -45,6 +45,7 @@ namespace desktop
 
         private int _todayActiveSeconds;
         private int _todayIdleSeconds;
+        private int _sessionIdleSeconds;
         private int _weeklyActiveSeconds;
         private int _weeklyGoalMinutes = 2400;
         private int[] _dailyActiveHistory = new int[7];

@@ -43,7 +43,7 @@ public class TrackingTests
     }
 
     [AvaloniaFact]
-    public async Task An_active_tick_moves_the_timer_and_today_and_seven_hours_shows_the_milestone_once()
+    public async Task An_active_tick_moves_the_timer_and_today_an_idle_one_today_idle_and_seven_hours_shows_the_milestone_once()
     {
         var window = await Session.SignedIn();
         Private.Set(window, "_todayActiveSeconds", 7 * 3600 - 2);
@@ -59,6 +59,12 @@ public class TrackingTests
         await Windows.Until(() => window.lblTodayActive.Text == "7h 0m");
         await Windows.Until(() => Windows.Of<GreetingNotificationWindow>().Any(t => t.lblCaption.Text!.Contains("7-HOUR")));
         Assert.Single(Windows.Of<GreetingNotificationWindow>(), t => t.lblCaption.Text!.Contains("7-HOUR"));
+
+        var idle = Private.Get<int>(window, "_todayIdleSeconds");
+        Private.Call(window, "OnTrackerTick", 67, 1);
+        Assert.Equal("Idle: 00:00:01", window.lblIdle.Text);
+        Assert.Equal(idle + 1, Private.Get<int>(window, "_todayIdleSeconds"));
+        Assert.Equal(7 * 3600 + 1, Private.Get<int>(window, "_todayActiveSeconds"));
     }
 
     [AvaloniaFact]
