@@ -371,6 +371,7 @@ namespace desktop
 
             _trayIcon.Menu = trayMenu;
             _trayIcon.Clicked += (s, e) => ShowMainWindow();
+            Avalonia.Controls.TrayIcon.SetIcons(Avalonia.Application.Current, new Avalonia.Controls.TrayIcons { _trayIcon });
         }
 
         /// <summary>

@@ -90,8 +90,10 @@ public class TrackingTests
         var (window, tracker) = await Tracking();
         await Windows.Until(() => tracker.ActiveSeconds + tracker.IdleSeconds >= 1);
 
-        await Private.CallAsync(window, "ToggleBreakAsync");
-        Assert.Equal("End Break", Private.Get<Avalonia.Controls.NativeMenuItem>(window, "_trayBreakMenuItem").Header);
+        var trayMenu = TrayIcon.GetIcons(Avalonia.Application.Current!)!.Single().Menu!;
+        var breakItem = trayMenu.Items.OfType<NativeMenuItem>().Single(i => (string?)i.Header == "Take Break");
+        ((INativeMenuItemExporterEventsImplBridge)breakItem).RaiseClicked();
+        await Windows.Until(() => (string?)breakItem.Header == "End Break");
         await Windows.Until(() => window.lblIdle.Text == "Break: 00:00:01");
         var counted = tracker.ActiveSeconds + tracker.IdleSeconds;
         var timer = window.lblTimer.Text;
@@ -99,7 +101,7 @@ public class TrackingTests
         Assert.Equal(counted, tracker.ActiveSeconds + tracker.IdleSeconds);
         Assert.Equal(timer, window.lblTimer.Text);
 
-        await Private.CallAsync(window, "ToggleBreakAsync");
+        ((INativeMenuItemExporterEventsImplBridge)breakItem).RaiseClicked();
         await Windows.Until(() => window.lblTimer.Text == TimeSpan.FromSeconds(counted + 1).ToString(@"hh\:mm\:ss"));
         await Private.CallAsync(window, "StopTracking");
     }
