@@ -79,6 +79,7 @@ public partial class LeaveRequestWindow : Window
         var dpStartDate = this.FindControl<DatePicker>("dpStartDate");
         var dpEndDate = this.FindControl<DatePicker>("dpEndDate");
         var txtReason = this.FindControl<TextBox>("txtReason");
+        var btnSubmit = this.FindControl<Button>("btnSubmit");
 
         lblError.Text = "";
         
@@ -115,6 +116,9 @@ public partial class LeaveRequestWindow : Window
                 reason = txtReason.Text
             };
 
+            // Disabled while the request is out and through the pause after success, so repeated
+            // clicks cannot send the same request twice.
+            btnSubmit.IsEnabled = false;
             var result = await _api!.PostAsync<object>("desktop/leave/request", payload);
             // A null result leaves the message empty and the window open.
             if (result != null)
@@ -130,6 +134,11 @@ public partial class LeaveRequestWindow : Window
         {
             lblError.Foreground = Brushes.Red;
             lblError.Text = ex.Message;
+        }
+        finally
+        {
+            // A failure or a null result leaves the window open, so the button works again.
+            btnSubmit.IsEnabled = true;
         }
     }
     

@@ -81,6 +81,7 @@ public partial class TimeClaimRequestWindow : Window
         var tpStartTime = this.FindControl<TimePicker>("tpStartTime")!;
         var tpEndTime = this.FindControl<TimePicker>("tpEndTime")!;
         var txtReason = this.FindControl<TextBox>("txtReason")!;
+        var btnSubmit = this.FindControl<Button>("btnSubmit")!;
 
         lblError.Text = "";
 
@@ -120,6 +121,9 @@ public partial class TimeClaimRequestWindow : Window
 
         try
         {
+            // Disabled while the request is out and through the pause after success, so repeated
+            // clicks cannot post the same claim twice.
+            btnSubmit.IsEnabled = false;
             var response = await _api!.PostAsync<dynamic>(
                 "desktop/time-claims",
                 new
@@ -147,6 +151,11 @@ public partial class TimeClaimRequestWindow : Window
         {
             lblError.Foreground = Avalonia.Media.Brushes.Red;
             lblError.Text = ex.Message;
+        }
+        finally
+        {
+            // A failure or a null response leaves the window open, so the button works again.
+            btnSubmit.IsEnabled = true;
         }
     }
 

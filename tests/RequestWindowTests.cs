@@ -60,7 +60,7 @@ public class RequestWindowTests
     }
 
     [AvaloniaFact]
-    public async Task A_leave_request_sends_the_chosen_type_and_refuses_an_end_before_the_start()
+    public async Task A_leave_request_sends_the_chosen_type_once_and_refuses_an_end_before_the_start()
     {
         var window = await Session.SignedIn();
         var marker = "Leave " + Guid.NewGuid();
@@ -77,6 +77,7 @@ public class RequestWindowTests
 
         dialog.FindControl<DatePicker>("dpEndDate")!.SelectedDate = DateTimeOffset.Now;
         Session.Click(dialog.FindControl<Button>("btnSubmit")!);
+        Assert.False(dialog.FindControl<Button>("btnSubmit")!.IsEnabled);
         await Windows.Until(() => !dialog.IsVisible);
 
         var leaves = await Private.Get<ApiClient>(window, "_api").GetAsync<LeavesResponseDto>("desktop/leaves");
@@ -85,7 +86,7 @@ public class RequestWindowTests
     }
 
     [AvaloniaFact]
-    public async Task A_manual_hours_request_needs_a_reason_and_is_stored_with_its_hours()
+    public async Task A_manual_hours_request_needs_a_reason_and_is_stored_once_with_its_hours()
     {
         var window = await Session.SignedIn();
         var marker = "Claim " + Guid.NewGuid();
@@ -98,6 +99,7 @@ public class RequestWindowTests
 
         dialog.FindControl<TextBox>("txtReason")!.Text = marker;
         Session.Click(dialog.FindControl<Button>("btnSubmit")!);
+        Assert.False(dialog.FindControl<Button>("btnSubmit")!.IsEnabled);
         await Windows.Until(() => !dialog.IsVisible);
 
         var claims = await Private.Get<ApiClient>(window, "_api").GetAsync<List<ManualHourDto>>("desktop/time-claims");
