@@ -72,11 +72,11 @@ namespace desktop
                     {
                         // This falls back to the label text, then to an empty name. An empty or
                         // blank name drops the ", name" part of the title.
-                        string nameDynamic = _user is not null && _user.name != null ? Convert.ToString(_user.name) : lblUser.Text ?? "";
-                        string nameStr = string.IsNullOrWhiteSpace(nameDynamic) ? "" : ", " + nameDynamic;
+                        string userName = _user is not null && _user.name != null ? Convert.ToString(_user.name) : lblUser.Text ?? "";
+                        string nameSuffix = string.IsNullOrWhiteSpace(userName) ? "" : ", " + userName;
                         var toast = new GreetingNotificationWindow(
                             "🎉 7-HOUR MILESTONE ACHIEVED!",
-                            $"Fantastic Work{nameStr}!",
+                            $"Fantastic Work{nameSuffix}!",
                             "You've completed 7 hours of active work today. Outstanding dedication! Stay balanced and keep shining!",
                             "milestone"
                         );

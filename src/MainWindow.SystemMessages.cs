@@ -23,11 +23,11 @@ namespace desktop
 {
     public partial class MainWindow : Window
     {
-        private async Task<T?> TryFetchAsync<T>(string endpoint, string userInfo)
+        private async Task<T?> TryFetchAsync<T>(string endpoint, string userEmail)
         {
             try
             {
-                return await _api.GetAsync<T>(endpoint, userInfo);
+                return await _api.GetAsync<T>(endpoint, userEmail);
             }
             catch (Exception ex)
             {

@@ -233,9 +233,9 @@ namespace desktop
                 int wellnessInterval = desktop.Configuration.AppConfig.Instance.DefaultWellnessIntervalMinutes > 0 ? desktop.Configuration.AppConfig.Instance.DefaultWellnessIntervalMinutes : 60;
                 int hydrationInterval = desktop.Configuration.AppConfig.Instance.DefaultHydrationIntervalMinutes > 0 ? desktop.Configuration.AppConfig.Instance.DefaultHydrationIntervalMinutes : 60;
                 // 3. Interval checks (popup notification)
-                int wellnessInt = SafeGetInt(_user, "wellness_interval_minutes", wellnessInterval);
+                int wellnessMinutes = SafeGetInt(_user, "wellness_interval_minutes", wellnessInterval);
                 double minsSinceWellness = (DateTime.Now - _lastWellnessPrompt).TotalMinutes;
-                if (minsSinceWellness >= wellnessInt)
+                if (minsSinceWellness >= wellnessMinutes)
                 {
                     // The timestamp is reset here, before the UI work is posted, so the next check
                     // counts from now even if the notification fails.
@@ -260,9 +260,9 @@ namespace desktop
                     });
                 }
 
-                int hydrationInt = SafeGetInt(_user, "hydration_interval_minutes", hydrationInterval);
+                int hydrationMinutes = SafeGetInt(_user, "hydration_interval_minutes", hydrationInterval);
                 double minsSinceHydration = (DateTime.Now - _lastHydrationPrompt).TotalMinutes;
-                if (minsSinceHydration >= hydrationInt)
+                if (minsSinceHydration >= hydrationMinutes)
                 {
                     _lastHydrationPrompt = DateTime.Now;
                     // If both reminders are due in the same check, this post runs after the
@@ -290,12 +290,12 @@ namespace desktop
 
                 // The countdown is shown only when neither reminder fired in this check, so it
                 // never overwrites an alert label that was just set.
-                if (minsSinceWellness < wellnessInt && minsSinceHydration < hydrationInt)
+                if (minsSinceWellness < wellnessMinutes && minsSinceHydration < hydrationMinutes)
                 {
                     // Elapsed minutes are truncated. With a 60-minute interval and 59.7 minutes
                     // elapsed, this shows 1m.
-                    int wellnessRem = Math.Max(0, wellnessInt - (int)minsSinceWellness);
-                    int hydrationRem = Math.Max(0, hydrationInt - (int)minsSinceHydration);
+                    int wellnessRem = Math.Max(0, wellnessMinutes - (int)minsSinceWellness);
+                    int hydrationRem = Math.Max(0, hydrationMinutes - (int)minsSinceHydration);
                     Dispatcher.UIThread.Post(() =>
                     {
                         if (lblBreakReminder != null)
