@@ -447,8 +447,7 @@ namespace desktop
 
                 // The value is in hours of active time, not a percentage. For example, 9000 s
                 // gives 2.5.
-                double weekProgressPercent = ((double)_weeklyActiveSeconds / 3600.0);
-                pbWeeklyProgress.Value = weekProgressPercent;
+                pbWeeklyProgress.Value = _weeklyActiveSeconds / 3600.0;
 
                 // 3. Render the weekly activity chart
                 RenderWeeklyChart();
@@ -464,13 +463,12 @@ namespace desktop
                 // Monday is 0 and Sunday is 6, matching the index OnTrackerTick writes to.
                 int todayIndex = ((int)DateTime.Today.DayOfWeek + 6) % 7; // 0 = Mon, 1 = Tue, ..., 6 = Sun
 
-                var rawHistory = _dailyActiveHistory;
                 double maxHours = 10.0;
                 double[] y = new double[7];
 
                 for (int d = 0; d < 7; d++)
                 {
-                    double hours = rawHistory[d] / 3600.0;
+                    double hours = _dailyActiveHistory[d] / 3600.0;
                     double cappedHours = Math.Min(maxHours, hours);
                     // This maps hours to canvas y, with 0 h at 80 and 10 h at 15. For example, 5 h
                     // gives 80 − 32.5 = 47.5. Anything above 10 h is drawn at the 10 h height.
@@ -479,10 +477,10 @@ namespace desktop
 
                 // Build Line path
                 var lineGeo = new PathGeometry();
-                var lineFigure = new PathFigure { StartPoint = new global::Avalonia.Point(x[0], y[0]), IsClosed = false };
+                var lineFigure = new PathFigure { StartPoint = new Avalonia.Point(x[0], y[0]), IsClosed = false };
                 for (int i = 1; i < 7; i++)
                 {
-                    lineFigure.Segments.Add(new LineSegment { Point = new global::Avalonia.Point(x[i], y[i]) });
+                    lineFigure.Segments.Add(new LineSegment { Point = new Avalonia.Point(x[i], y[i]) });
                 }
                 lineGeo.Figures.Add(lineFigure);
                 ChartLinePath.Data = lineGeo;
@@ -491,12 +489,12 @@ namespace desktop
                 var areaGeo = new PathGeometry();
                 // The area starts on the baseline (y 85) under Monday, runs through every point,
                 // drops to the baseline under Sunday, and closes back along it.
-                var areaFigure = new PathFigure { StartPoint = new global::Avalonia.Point(x[0], 85), IsClosed = true };
+                var areaFigure = new PathFigure { StartPoint = new Avalonia.Point(x[0], 85), IsClosed = true };
                 for (int i = 0; i < 7; i++)
                 {
-                    areaFigure.Segments.Add(new LineSegment { Point = new global::Avalonia.Point(x[i], y[i]) });
+                    areaFigure.Segments.Add(new LineSegment { Point = new Avalonia.Point(x[i], y[i]) });
                 }
-                areaFigure.Segments.Add(new LineSegment { Point = new global::Avalonia.Point(x[6], 85) });
+                areaFigure.Segments.Add(new LineSegment { Point = new Avalonia.Point(x[6], 85) });
                 areaGeo.Figures.Add(areaFigure);
                 ChartAreaPath.Data = areaGeo;
 

@@ -167,7 +167,7 @@ namespace desktop
                 }
                 else if (obj != null)
                 {
-                    val = ((object)obj).GetType().GetProperty(propertyName)?.GetValue(obj, null);
+                    val = obj.GetType().GetProperty(propertyName)?.GetValue(obj, null);
                 }
                 return val != null && bool.TryParse(val.ToString(), out bool parsed) ? parsed : defaultValue;
             }

@@ -51,7 +51,7 @@ public partial class MessageWindow : Window
         }
     }
 
-    private new void InitializeComponent() => AvaloniaXamlLoader.Load(this);
+    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 
     private void BtnOk_Click(object? sender, RoutedEventArgs e) => Close();
 }
